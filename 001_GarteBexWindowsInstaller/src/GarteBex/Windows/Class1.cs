@@ -1,0 +1,6 @@
+namespace GarteBex.Windows
+{
+    public class Class1
+    {
+    }
+}

@@ -1,0 +1,12 @@
+namespace GarteBex.Windows.Installer.Profile;
+
+public sealed class HubSettingsProfile
+{
+    public string? TokenValidatorRestFrontage { get; set; }
+
+    public string? MaxNumberOfNotificationsSendedToSession { get; set; }
+
+    public List<HubPropertyEntry> Properties { get; set; } = new();
+
+    public List<ConnectorProfile> Connectors { get; set; } = new();
+}

@@ -1,0 +1,38 @@
+using System.Xml.Linq;
+
+namespace GarteBex.Windows.Installer.PublishSettings;
+
+public static class PublishSettingsReader
+{
+    public static FtpPublishProfile ReadFtpProfile(string xmlContent)
+    {
+        var doc = XDocument.Parse(xmlContent);
+        var node = doc.Descendants("publishProfile")
+            .FirstOrDefault(x => string.Equals((string?)x.Attribute("publishMethod"), "FTP", StringComparison.OrdinalIgnoreCase));
+
+        if (node == null)
+        {
+            throw new InvalidOperationException("No publishProfile with publishMethod=\"FTP\" was found in the PublishSettings file.");
+        }
+
+        var publishUrl = (string?)node.Attribute("publishUrl") ?? string.Empty;
+        var userName = (string?)node.Attribute("userName") ?? string.Empty;
+        var userPwd = (string?)node.Attribute("userPWD") ?? string.Empty;
+
+        if (string.IsNullOrWhiteSpace(publishUrl))
+        {
+            throw new InvalidOperationException("The FTP publish profile does not contain a publishUrl attribute.");
+        }
+
+        var uri = new Uri(publishUrl, UriKind.Absolute);
+        return new FtpPublishProfile
+        {
+            Scheme = uri.Scheme,
+            Host = uri.Host,
+            Port = uri.IsDefaultPort ? 21 : uri.Port,
+            RemoteRootPath = uri.AbsolutePath,
+            Username = userName,
+            Password = userPwd
+        };
+    }
+}

@@ -1,0 +1,7 @@
+namespace ImmersiveDemoBuilder.Configuration
+{
+    public sealed class BlobStorageOptions
+    {
+        public string ProductsPath { get; set; }
+    }
+}
