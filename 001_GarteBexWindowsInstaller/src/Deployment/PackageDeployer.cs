@@ -17,3 +17,12 @@ public sealed class PackageDeployer
         await target.DeployAsync(stagingDirectory);
     }
 }
+
+public interface IDeploymentTarget
+{
+    event EventHandler<DeploymentProgressEventArgs>? ProgressChanged;
+
+    Task CleanAsync();
+
+    Task DeployAsync(string stagingDirectory);
+}

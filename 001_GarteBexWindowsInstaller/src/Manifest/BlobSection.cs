@@ -34,3 +34,46 @@ public sealed class TextRuleDescriptor
     [JsonPropertyName("ruleType")]
     public TextRuleType RuleType { get; set; }
 }
+
+public sealed class InstallerManifest
+{
+    [JsonPropertyName("version")]
+    public int Version { get; set; }
+
+    [JsonPropertyName("blob")]
+    public BlobSection Blob { get; set; } = new();
+}
+
+public sealed class PackageDescriptor
+{
+    [JsonPropertyName("appId")]
+    public string AppId { get; set; } = string.Empty;
+    [JsonPropertyName("zipFileName")]
+    public string ZipFileName { get; set; } = string.Empty;
+    [JsonPropertyName("stagingFolderName")]
+    public string StagingFolderName { get; set; } = string.Empty;
+    [JsonPropertyName("configArtifacts")]
+    public List<ConfigArtifactDescriptor> ConfigArtifacts { get; set; } = new();
+}
+
+[JsonConverter(typeof(JsonStringEnumConverter<ConfigArtifactType>))]
+public enum ConfigArtifactType
+{
+    Json,
+    Text
+}
+
+[JsonConverter(typeof(JsonStringEnumConverter<JsonRuleType>))]
+public enum JsonRuleType
+{
+    ConnectionStrings,
+    IOSettings,
+    LogsSettings,
+    HubSettings
+}
+
+[JsonConverter(typeof(JsonStringEnumConverter<TextRuleType>))]
+public enum TextRuleType
+{
+    ReplaceContent
+}

@@ -157,7 +157,7 @@ public sealed class InstallationPipeline
 
     private void OnTargetProgressChanged(object? sender, DeploymentProgressEventArgs e)
     {
-        if (e.Operation == "Clean")
+        if (e.Operation.StartsWith("Clean"))
         {
             return;
         }
@@ -180,4 +180,18 @@ public sealed class InstallerOptions
     public string CacheDirectory { get; set; } = string.Empty;
     public string StagingDirectory { get; set; } = string.Empty;
     public List<string> SelectedAppIds { get; set; } = new();
+}
+
+public sealed class InstallerResult
+{
+    public bool Success { get; set; }
+    public List<string> Errors { get; set; } = new();
+}
+
+public sealed class InstallerProgress
+{
+    public string AppId { get; set; } = string.Empty;
+    public string Step { get; set; } = string.Empty;
+    public string Message { get; set; } = string.Empty;
+    public double Percent { get; set; }
 }

@@ -10,3 +10,14 @@ public sealed class HubSettingsProfile
 
     public List<ConnectorProfile> Connectors { get; set; } = new();
 }
+
+public sealed class HubPropertyEntry
+{
+    public string Key { get; set; } = string.Empty;
+
+    public string? Value { get; set; }
+}
+
+public sealed class ConnectorProfile : Dictionary<string, string>
+{
+}

@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace GarteBex.Windows.Installer.Profile;
 
 public sealed class InstallationProfile
@@ -54,4 +56,35 @@ public sealed class ApplicationProfile
     public HubSettingsProfile? HubSettings { get; set; }
 
     public string? TextContent { get; set; }
+}
+
+[JsonConverter(typeof(JsonStringEnumConverter<DeploymentMode>))]
+public enum DeploymentMode
+{
+    FileSystem,
+    Ftp,
+    PublishSettings
+}
+
+public sealed class FtpDeploymentProfile
+{
+    public string Host { get; set; } = string.Empty;
+
+    public int Port { get; set; } = 21;
+
+    public string Username { get; set; } = string.Empty;
+
+    public string Password { get; set; } = string.Empty;
+
+    public string RemoteRoot { get; set; } = string.Empty;
+
+    public bool UseFtps { get; set; }
+}
+
+public sealed class IOSettingsProfile : Dictionary<string, string>
+{
+}
+
+public sealed class LogsSettingsProfile : Dictionary<string, string>
+{
 }

@@ -36,3 +36,13 @@ public static class PublishSettingsReader
         };
     }
 }
+
+public sealed class FtpPublishProfile
+{
+    public string Scheme { get; set; } = string.Empty;
+    public string Host { get; set; } = string.Empty;
+    public int Port { get; set; }
+    public string RemoteRootPath { get; set; } = string.Empty;
+    public string Username { get; set; } = string.Empty;
+    public string Password { get; set; } = string.Empty;
+}
