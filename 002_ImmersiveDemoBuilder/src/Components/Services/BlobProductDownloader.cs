@@ -13,8 +13,8 @@ namespace ImmersiveDemoBuilder.Components.Services;
 
 public static class BlobProductDownloader
 {
-    private const string AzureBlobBaseUrl =
-        "https://productstore.example";
+    private static string AzureBlobBaseUrl =>
+        _options.AzureBlobBaseUrl;
 
     private static readonly HttpClient http =
         new HttpClient();
