@@ -63,9 +63,10 @@ public class PipelineTests : IClassFixture<FtpServerFixture>
         var options = Options("web", "api");
         var targets = Directory.CreateTempSubdirectory("gbx-targets-").FullName;
         var reports = new List<InstallerProgress>();
-
-        var result = await new InstallationPipeline().RunAsync(manifest, profile,
+        Task<InstallerResult> Run() => new InstallationPipeline().RunAsync(manifest, profile,
             appId => new FileSystemDeploymentTarget(Path.Combine(targets, appId)), options, reports.Add, CancellationToken.None);
+
+        var result = await Run();
 
         var config = JsonNode.Parse(File.ReadAllText(Path.Combine(targets, "web", "appsettings.json")))!;
         Assert.Equal("Server=db", (string?)config["ConnectionStrings"]!["Main"]);
@@ -81,8 +82,7 @@ public class PipelineTests : IClassFixture<FtpServerFixture>
 
         reports.Clear();
         options.SelectedAppIds = new() { "web" };
-        result = await new InstallationPipeline().RunAsync(manifest, profile,
-            appId => new FileSystemDeploymentTarget(Path.Combine(targets, appId)), options, reports.Add, CancellationToken.None);
+        result = await Run();
         Assert.True(result.Success);
         Assert.Contains(reports, r => r.Step == "Download" && r.Message.Contains("already up to date"));
     }
