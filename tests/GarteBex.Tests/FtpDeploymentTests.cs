@@ -2,13 +2,15 @@ using GarteBex.Windows.Installer.Deployment;
 
 namespace GarteBex.Tests;
 
-public class FtpDeploymentTests : IClassFixture<FtpServerFixture>
+public class FtpDeploymentTests : IClassFixture<FtpServerFixture>, IClassFixture<ReadOnlyFtpServerFixture>
 {
     private readonly FtpServerFixture _ftp;
+    private readonly ReadOnlyFtpServerFixture _readOnly;
 
-    public FtpDeploymentTests(FtpServerFixture ftp)
+    public FtpDeploymentTests(FtpServerFixture ftp, ReadOnlyFtpServerFixture readOnly)
     {
         _ftp = ftp;
+        _readOnly = readOnly;
     }
 
     private string SeedOldContent(string root)
@@ -43,6 +45,20 @@ public class FtpDeploymentTests : IClassFixture<FtpServerFixture>
         await target.DeployAsync(staging);
         Assert.Equal(new[] { "index.html" }, uploaded);
         TestFiles.AssertSameFiles(staging, remote);
+    }
+
+    [Fact]
+    public async Task CleanAsync_and_DeployAsync_throw_when_the_server_refuses_deletions_and_uploads()
+    {
+        var remote = Path.Combine(_readOnly.WorkDirectory, "site");
+        Directory.CreateDirectory(remote);
+        File.WriteAllText(Path.Combine(remote, "old.txt"), "old");
+        var target = new FtpDeploymentTarget("127.0.0.1", _readOnly.Port, FtpServerFixture.User, FtpServerFixture.Password,
+            "site", useFtps: false);
+
+        await Assert.ThrowsAsync<AggregateException>(target.CleanAsync);
+        await Assert.ThrowsAsync<AggregateException>(() => target.DeployAsync(TestFiles.StagedTree()));
+        Assert.Equal(new[] { "old.txt" }, Directory.GetFileSystemEntries(remote).Select(Path.GetFileName));
     }
 
     [Fact]

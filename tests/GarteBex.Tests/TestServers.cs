@@ -115,6 +115,16 @@ public sealed class FtpServerFixture : ServerFixture
     }
 }
 
+/// <summary>The same server and user without write access, so it refuses every upload, folder and deletion.</summary>
+public sealed class ReadOnlyFtpServerFixture : ServerFixture
+{
+    public ReadOnlyFtpServerFixture()
+    {
+        Start("/usr/bin/python3", "-m", "pyftpdlib", "-i", "127.0.0.1", "-p", Port.ToString(),
+            "-d", WorkDirectory, "-u", FtpServerFixture.User, "-P", FtpServerFixture.Password);
+    }
+}
+
 public static class TestFiles
 {
     /// <summary>A zip holding the given text files plus bin/payload.bin of random bytes, so it stays over 5000 bytes.</summary>

@@ -10,6 +10,7 @@ using FluentFTP;
 using FluentFTP.Client.BaseClient;
 using FluentFTP.Helpers;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -546,6 +547,7 @@ public sealed class FtpDeploymentTarget : IDeploymentTarget, IAsyncDisposable
 
         int processed = 0;
         int total = localFiles.Count;
+        var errors = new ConcurrentQueue<Exception>();
 
         var opts = new ParallelOptions
         {
@@ -611,9 +613,11 @@ public sealed class FtpDeploymentTarget : IDeploymentTarget, IAsyncDisposable
                             total,
                             relative));
                 }
-                catch
+                catch (Exception ex)
                 {
-                    // individual worker failure ignored
+                    // A failed file does not stop the others; the failures are thrown together
+                    // once every file has been tried.
+                    errors.Enqueue(ex);
                 }
                 finally
                 {
@@ -626,6 +630,9 @@ public sealed class FtpDeploymentTarget : IDeploymentTarget, IAsyncDisposable
                 }
             });
         }).ConfigureAwait(false);
+
+        if (!errors.IsEmpty)
+            throw new AggregateException(errors);
     }
 
     /// <summary>
@@ -693,8 +700,8 @@ public sealed class FtpDeploymentTarget : IDeploymentTarget, IAsyncDisposable
 
     /// <summary>
     /// Lists the remote tree once, then deletes in two parallel phases: all files first, then
-    /// directories, each item on its own connection. Total covers both phases, so the Processed
-    /// count carries on from files into directories.
+    /// directories, one depth at a time, each item on its own connection. Total covers both
+    /// phases, so the Processed count carries on from files into directories.
     /// </summary>
     public async Task CleanFastAsync(int maxConnections = 4)
     {
@@ -721,10 +728,11 @@ public sealed class FtpDeploymentTarget : IDeploymentTarget, IAsyncDisposable
             .OrderByDescending(p => p.Count(c => c == '/'))
             .ToList();
 
-        // Deletions that fail are swallowed by the worker catch blocks, so Processed can end below
-        // Total without any error reaching the caller.
+        // Deletions that fail are collected by the worker catch blocks and thrown together once
+        // both phases are over, so Processed can end below Total.
         int total = files.Count + directories.Count;
         int processed = 0;
+        var errors = new ConcurrentQueue<Exception>();
 
         var opts = new ParallelOptions
         {
@@ -754,8 +762,9 @@ public sealed class FtpDeploymentTarget : IDeploymentTarget, IAsyncDisposable
                             total,
                             file));
                 }
-                catch
+                catch (Exception ex)
                 {
+                    errors.Enqueue(ex);
                 }
                 finally
                 {
@@ -770,42 +779,51 @@ public sealed class FtpDeploymentTarget : IDeploymentTarget, IAsyncDisposable
         }).ConfigureAwait(false);
 
         // DELETE DIRECTORIES
-        await Task.Run(() =>
+        // One depth at a time, deepest first, so a directory is deleted only after its
+        // subdirectories.
+        foreach (var level in directories.GroupBy(p => p.Count(c => c == '/')))
         {
-            Parallel.ForEach(directories, opts, dir =>
+            await Task.Run(() =>
             {
-                var client = CreateClient();
-
-                try
+                Parallel.ForEach(level, opts, dir =>
                 {
-                    client.Connect().GetAwaiter().GetResult();
+                    var client = CreateClient();
 
-                    DeleteDirectoryWithRetryWorker(client, dir);
-
-                    var value = Interlocked.Increment(ref processed);
-
-                    ProgressChanged?.Invoke(
-                        this,
-                        new DeploymentProgressEventArgs(
-                            "CleanFast",
-                            value,
-                            total,
-                            dir));
-                }
-                catch
-                {
-                }
-                finally
-                {
                     try
                     {
-                        client.Disconnect().GetAwaiter().GetResult();
-                        client.Dispose();
+                        client.Connect().GetAwaiter().GetResult();
+
+                        DeleteDirectoryWithRetryWorker(client, dir);
+
+                        var value = Interlocked.Increment(ref processed);
+
+                        ProgressChanged?.Invoke(
+                            this,
+                            new DeploymentProgressEventArgs(
+                                "CleanFast",
+                                value,
+                                total,
+                                dir));
                     }
-                    catch { }
-                }
-            });
-        }).ConfigureAwait(false);
+                    catch (Exception ex)
+                    {
+                        errors.Enqueue(ex);
+                    }
+                    finally
+                    {
+                        try
+                        {
+                            client.Disconnect().GetAwaiter().GetResult();
+                            client.Dispose();
+                        }
+                        catch { }
+                    }
+                });
+            }).ConfigureAwait(false);
+        }
+
+        if (!errors.IsEmpty)
+            throw new AggregateException(errors);
     }
 
     /// <summary>
