@@ -85,6 +85,14 @@ public class PipelineTests : IClassFixture<FtpServerFixture>
         result = await Run();
         Assert.True(result.Success);
         Assert.Contains(reports, r => r.Step == "Download" && r.Message.Contains("already up to date"));
+
+        // A newer package under the same name replaces a cached copy from earlier.
+        File.SetLastWriteTimeUtc(Path.Combine(options.CacheDirectory, "web.zip"), DateTime.UtcNow.AddMinutes(-5));
+        _azurite.Container("pipeline").GetBlobClient("web.zip").Upload(new BinaryData(TestFiles.Zip(
+            ("appsettings.json", "{}"), ("index.html", "<h1>v2</h1>"))), overwrite: true);
+        result = await Run();
+        Assert.True(result.Success, string.Join("\n", result.Errors));
+        Assert.Equal("<h1>v2</h1>", File.ReadAllText(Path.Combine(targets, "web", "index.html")));
     }
 
     [Fact]

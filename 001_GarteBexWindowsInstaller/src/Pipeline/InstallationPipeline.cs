@@ -12,6 +12,7 @@ public sealed class InstallationPipeline
     private readonly PackageExtractor _extractor = new();
     private readonly PackageProfileApplier _profileApplier = new();
     private readonly PackageDeployer _deployer = new();
+    private static readonly HttpClient _http = new();
 
     public async Task<InstallerResult> RunAsync(
     InstallerManifest manifest,
@@ -45,6 +46,12 @@ public sealed class InstallationPipeline
                     FileName = pkg.ZipFileName,
                     Url = $"{manifest.Blob.BaseUri.TrimEnd('/')}/{pkg.ZipFileName}"
                 };
+
+                // The server's Last-Modified makes the downloader replace a cached zip that a newer
+                // package under the same name has superseded.
+                using (var head = await _http.SendAsync(
+                    new HttpRequestMessage(HttpMethod.Head, remote.Url), cancellationToken))
+                    remote.LastModifiedUtc = head.Content.Headers.LastModified;
 
                 var localZip = Path.Combine(options.CacheDirectory, pkg.ZipFileName);
 
