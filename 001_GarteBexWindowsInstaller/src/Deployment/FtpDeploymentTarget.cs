@@ -268,7 +268,7 @@ public sealed class FtpDeploymentTarget : IDeploymentTarget, IAsyncDisposable
         foreach (var local in localFiles)
         {
             var relative = Path.GetRelativePath(stagingDirectory, local.FullName);
-            var remotePath = CombineRemotePath(_remoteRoot, relative);
+            var remotePath = NormalizeRemotePath(CombineRemotePath(_remoteRoot, relative));
 
             // 🔥 incremental check
             if (remoteFiles.TryGetValue(remotePath, out var remote)
@@ -414,14 +414,15 @@ public sealed class FtpDeploymentTarget : IDeploymentTarget, IAsyncDisposable
     }
 
     /// <summary>
-    /// Reuses the current client while it reports a connection; otherwise it creates and connects a
-    /// new one, and a connect failure propagates.
+    /// Reuses the current client while it reports a connection; otherwise it disposes of it, creates
+    /// and connects a new one, and a connect failure propagates.
     /// </summary>
     private async Task EnsureConnectedAsync()
     {
         if (_client != null && _client.IsConnected)
             return;
 
+        _client?.Dispose();
         _client = CreateClient();
         await _client.Connect().ConfigureAwait(false);
     }
@@ -482,8 +483,8 @@ public sealed class FtpDeploymentTarget : IDeploymentTarget, IAsyncDisposable
     private static string NormalizeRemoteRoot(string path) => "/" + path.Trim('/');
 
     /// <summary>
-    /// Example: root "/" with "bin\a.dll" gives "//bin/a.dll". The fast paths pass the result
-    /// through NormalizeRemotePath, which collapses it to "/bin/a.dll".
+    /// Example: root "/" with "bin\a.dll" gives "//bin/a.dll". Callers pass the result through
+    /// NormalizeRemotePath, which collapses it to "/bin/a.dll".
     /// </summary>
     private static string CombineRemotePath(string root, string relative) =>
         root + "/" + relative.Replace('\\', '/');
@@ -537,12 +538,15 @@ public sealed class FtpDeploymentTarget : IDeploymentTarget, IAsyncDisposable
             .ConfigureAwait(false);
 
         // Keys are normalized and compared ignoring case so they match the remotePath that each
-        // worker builds the same way.
+        // worker builds the same way. Names that differ only in case share a key and are left out,
+        // so such a file is always uploaded.
         var remoteFiles = remoteItems
             .Where(i => i.Type == FtpObjectType.File)
+            .GroupBy(i => NormalizeRemotePath(i.FullName), StringComparer.OrdinalIgnoreCase)
+            .Where(g => g.Count() == 1)
             .ToDictionary(
-                i => NormalizeRemotePath(i.FullName),
-                i => i,
+                g => g.Key,
+                g => g.Single(),
                 StringComparer.OrdinalIgnoreCase);
 
         int processed = 0;
@@ -658,8 +662,8 @@ public sealed class FtpDeploymentTarget : IDeploymentTarget, IAsyncDisposable
 
     
     /// <summary>
-    /// Retries only when UploadFile throws. The third failure escapes to the worker's catch, so
-    /// that file raises no progress event.
+    /// A non-success status is turned into an exception so it is retried the same way. The third
+    /// failure escapes to the worker's catch, so that file raises no progress event.
     /// </summary>
     private static void UploadWithRetryWorker(
         AsyncFtpClient client,
@@ -672,13 +676,17 @@ public sealed class FtpDeploymentTarget : IDeploymentTarget, IAsyncDisposable
             {
                 try
                 {
-                    client.UploadFile(
+                    var status = client.UploadFile(
                         localPath,
                         remotePath,
                         FtpRemoteExists.Overwrite,
                         createRemoteDir: false,
                         verifyOptions: FtpVerify.None,
                         progress: null!).GetAwaiter().GetResult();
+
+                    if (!status.IsSuccess())
+                        throw new IOException(
+                            $"FTP upload failed (attempt {attempt}/{maxTotalAttempts}): {status}");
 
                     return;
                 }
