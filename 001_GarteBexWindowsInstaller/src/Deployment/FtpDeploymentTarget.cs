@@ -341,7 +341,7 @@ public sealed class FtpDeploymentTarget : IDeploymentTarget, IAsyncDisposable
 
         var normalized = remotePath.Replace('\\', '/').Trim();
 
-        if (!normalized.StartsWith("/")) normalized = "/" + normalized; ;
+        if (!normalized.StartsWith("/")) normalized = "/" + normalized;
 
         // elimină duplicatele
         while (normalized.Contains("//")) normalized = normalized.Replace("//", "/");
@@ -372,7 +372,7 @@ public sealed class FtpDeploymentTarget : IDeploymentTarget, IAsyncDisposable
                     FtpRemoteExists.Overwrite,
                     createRemoteDir: false,
                     verifyOptions: FtpVerify.None,
-                    progress: null!)
+                    progress: null)
                     .ConfigureAwait(false);
 
                 if (!status.IsSuccess())
@@ -682,7 +682,7 @@ public sealed class FtpDeploymentTarget : IDeploymentTarget, IAsyncDisposable
                         FtpRemoteExists.Overwrite,
                         createRemoteDir: false,
                         verifyOptions: FtpVerify.None,
-                        progress: null!).GetAwaiter().GetResult();
+                        progress: null).GetAwaiter().GetResult();
 
                     if (!status.IsSuccess())
                         throw new IOException(
