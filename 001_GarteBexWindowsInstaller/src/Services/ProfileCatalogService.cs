@@ -124,17 +124,14 @@ public sealed class ProfileDescriptor
 
     public static ProfileDescriptor FromProfile(InstallationProfile profile, string filePath)
     {
-        var productsSummary = profile.SelectedProduct;
-        var deploymentSummary = profile.Deployment?.Mode.ToString() ?? "Unknown";
-
         return new ProfileDescriptor
         {
             Name = string.IsNullOrWhiteSpace(profile.Name)
                 ? Path.GetFileNameWithoutExtension(filePath)
                 : profile.Name,
             FilePath = filePath,
-            ProductsSummary = productsSummary!,
-            DeploymentSummary = deploymentSummary,
+            ProductsSummary = profile.SelectedProduct!,
+            DeploymentSummary = profile.Deployment?.Mode.ToString() ?? "Unknown",
             LastWriteTimeLocal = File.GetLastWriteTime(filePath)
         };
     }
