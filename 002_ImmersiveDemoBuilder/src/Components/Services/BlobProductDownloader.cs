@@ -131,7 +131,7 @@ public static class BlobProductDownloader
     {
         var tempPath = localPath + ".download";
 
-        // --- CORRECTION AUTO CLEAN DU PARTIAL ---
+        // Nettoie le fichier partiel d'un téléchargement interrompu
         if (File.Exists(tempPath))
         {
             try
